@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.ServiceModel;
+using Exchange365WS;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
+{
+    public class ExchangeCalendarService
+    {
+        public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
+        {
+            Uri EndpointUri = new Uri("https://outlook.office365.com/EWS/Exchange.asmx");
+            BasicHttpBinding Binding = new BasicHttpBinding();
+            // Transport mode requires HTTPS, so the Basic credentials travel only over TLS.
+            Binding.Security.Mode = BasicHttpSecurityMode.Transport;
+            Binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
+            EndpointAddress Endpoint = new EndpointAddress(EndpointUri);
+
+            ExchangeServicePortTypeClient exchangeService = new ExchangeServicePortTypeClient(Binding, Endpoint);
+            exchangeService.ClientCredentials.UserName.UserName = username;
+            exchangeService.ClientCredentials.UserName.Password = password;
+
+            // The calendar view expands recurring meetings into occurrences within the range; the
+            // service returns at most 1000 entries, and the Specified flag is needed or the limit
+            // is not sent.
+            CalendarViewType calendarView = new CalendarViewType()
+            {
+                StartDate = from,
+                EndDate = to,
+                MaxEntriesReturned = 1000,
+                MaxEntriesReturnedSpecified = true
+            };
+            return GetCalendarItems(exchangeService, calendarView);
+        }
+
+        private static IEnumerable<CalendarItemType> GetCalendarItems(ExchangeServicePortTypeClient exchangeService, CalendarViewType calendarView)
+        {
+            FindItemType searchCalendar = new FindItemType();
+            searchCalendar.ParentFolderIds = new DistinguishedFolderIdType[] { new DistinguishedFolderIdType() };
+            FindItemType request = searchCalendar;
+            ((DistinguishedFolderIdType)request.ParentFolderIds[0]).Id = DistinguishedFolderIdNameType.calendar;
+            ItemResponseShapeType itemShape = new ItemResponseShapeType
+            {
+                BaseShape = DefaultShapeNamesType.AllProperties
+            };
+            request.ItemShape = itemShape;
+            request.Traversal = ItemQueryTraversalType.Shallow;
+            request.Item = calendarView;
+            FindItemResponse response = exchangeService.FindItem(new FindItemRequest(null, null, null, null, DateTimePrecisionType.Milliseconds, null, request));
+            // Only the first response message is checked, since the request names a single parent
+            // folder.
+            if (response.FindItemResponse1.ResponseMessages.Items[0].ResponseClass != ResponseClassType.Success)
+            {
+                throw new Exception("Failed to find calendar events: " + response.FindItemResponse1.ResponseMessages.Items[0].ResponseCode + " - " + response.FindItemResponse1.ResponseMessages.Items[0].MessageText);
+            }
+
+            // The first response message is a find-item message on success; its root folder holds
+            // a plain item array because the request used a calendar view, so the casts hold only
+            // for that request shape.
+            ArrayOfRealItemsType arrayOfRealItemsType = (ArrayOfRealItemsType)((FindItemResponseMessageType)response.FindItemResponse1.ResponseMessages.Items[0]).RootFolder.Item;
+            // A range with no entries yields a null array, returned here as an empty sequence.
+            if (arrayOfRealItemsType.Items == null)
+            {
+                return new CalendarItemType[0];
+            }
+
+            // The cast is deferred, so it runs when the caller enumerates the result.
+            return from item in arrayOfRealItemsType.Items
+                   select (CalendarItemType)item;
+        }
+    }
+}
