@@ -8,11 +8,17 @@ using Xunit;
 namespace Tests;
 
 /// <summary>Starts the example's host on a fresh DATA folder and runs its commands.</summary>
-public sealed class HostFixture : IDisposable
+public class HostFixture : IDisposable
 {
-    public HostFixture()
+    public HostFixture() : this(_ => { })
+    {
+    }
+
+    /// <summary>Lets a test class put files into DATA before the host starts.</summary>
+    protected HostFixture(Action<string> prepareDataDir)
     {
         DataDir = Directory.CreateTempSubdirectory("plugins-data").FullName;
+        prepareDataDir(DataDir);
         Host = new PluginHostRunner(DataDir);
     }
 

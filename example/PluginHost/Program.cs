@@ -30,7 +30,7 @@ public class Program
 public sealed class PluginHostRunner : IDisposable
 {
     /// <summary>Each plug-in's assembly is named as its folder.</summary>
-    public static readonly string[] PluginNames = ["002_PluginsSocket", "005_PluginsBluebeamRevu"];
+    public static readonly string[] PluginNames = ["002_PluginsSocket", "004_PluginsCustomTitle", "005_PluginsBluebeamRevu"];
 
     private readonly List<object> _plugins = new();
 
