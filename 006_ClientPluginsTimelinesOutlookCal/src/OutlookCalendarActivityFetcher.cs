@@ -12,7 +12,6 @@ using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
-using Finkit.ManicTime.Shared.WordDetection;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {

@@ -61,7 +61,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 var allCategories = new OutlookGroups();
                 // Per-calendar groups replace the default on each pass, so category groups are
                 // shared across calendars while the fallback changes.
-                dynamic categories = Invoke(outlookApp, "Categories", BindingFlags.InvokeMethod | BindingFlags.GetProperty, new[] {(object) "Name"});
+                // The MAPI namespace holds the categories and the default folders.
+                dynamic categories = Invoke(outlookApp, "GetNamespace", BindingFlags.InvokeMethod | BindingFlags.GetProperty, new[] {(object) "MAPI"});
                 try
                 {
                     // Any COM failure while reading categories leaves the list without category
@@ -72,11 +73,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         var group = getNewGroup();
                         group.Color =
                             OutlookGroups.MapOutlookColorToColor((int) Invoke(jcategory, "Color", BindingFlags.GetProperty, new object[0]));
-                        // SourceId and DisplayKey take the display name as getNewGroup produced
-                        // it, before the category name overwrites it below.
+                        // SourceId and DisplayKey take the category name.
+                        group.DisplayName = Invoke(jcategory, "Name", BindingFlags.GetProperty, new object[0]).ToString();
                         group.SourceId = group.DisplayName;
                         group.DisplayKey = group.DisplayName;
-                        group.DisplayName = Invoke(jcategory, "Name", BindingFlags.GetProperty, new object[0]).ToString();
                         allCategories.Add(group);
                     }
 

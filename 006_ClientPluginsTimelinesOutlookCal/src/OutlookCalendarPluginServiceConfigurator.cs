@@ -11,5 +11,6 @@ public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
         // in the container.
         services.AddSingleton<OutlookCalendarDayViewLoader>();
         services.AddSingleton<OutlookCalendarActivityFetcher>();
+        services.AddTransient<Wizard.AddOutlookCalendarSourceTimelineViewModel>();
     }
 }

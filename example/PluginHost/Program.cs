@@ -4,11 +4,13 @@ using System.Reflection;
 using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Client.Timelines.Messaging;
 using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using TimeProvider = Finkit.ManicTime.Shared.TimeProviders.TimeProvider;
 using ManicTime;
 using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
@@ -30,7 +32,7 @@ public class Program
 public sealed class PluginHostRunner : IDisposable
 {
     /// <summary>Each plug-in's assembly is named as its folder.</summary>
-    public static readonly string[] PluginNames = ["002_PluginsSocket", "004_PluginsCustomTitle", "005_PluginsBluebeamRevu"];
+    public static readonly string[] PluginNames = ["002_PluginsSocket", "004_PluginsCustomTitle", "005_PluginsBluebeamRevu", "006_ClientPluginsTimelinesOutlookCal"];
 
     private readonly List<object> _plugins = new();
 
@@ -45,6 +47,8 @@ public sealed class PluginHostRunner : IDisposable
         services.AddSingleton<ISourceTypeRegistry>(Sources);
         services.AddSingleton(new GlobalAppSettings(dataDir));
         services.AddSingleton(MessageClient = new TimelinesMessageClient(dataDir));
+        services.AddSingleton<ITranslator>(new Translator());
+        services.AddSingleton(new TimeProvider());
 
         var plugins = PluginNames.Select(name => (Assembly: Assembly.Load(name), Context: new PluginContext
         {
@@ -53,12 +57,12 @@ public sealed class PluginHostRunner : IDisposable
             Spec = name
         })).ToArray();
         foreach (var (assembly, context) in plugins)
-        foreach (var type in assembly.GetTypes().Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
+        foreach (var type in LoadableTypes(assembly).Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
             ((IServiceConfigurator)Create(type, null, context)).ConfigureServices(services);
 
         Services = services.BuildServiceProvider();
         foreach (var (assembly, context) in plugins)
-        foreach (var type in assembly.GetTypes().Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
+        foreach (var type in LoadableTypes(assembly).Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
             _plugins.Add(Create(type, Services, context));
     }
 
@@ -67,6 +71,19 @@ public sealed class PluginHostRunner : IDisposable
     public TimelineRegistry Timelines { get; } = new();
     public SourceTypeRegistry Sources { get; } = new();
     public TimelinesMessageClient MessageClient { get; }
+
+    /// <summary>The types that load here: WPF views do not, as WPF does not run here.</summary>
+    private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+    {
+        try
+        {
+            return assembly.GetTypes();
+        }
+        catch (ReflectionTypeLoadException ex)
+        {
+            return ex.Types.OfType<Type>();
+        }
+    }
 
     /// <summary>Creates a plug-in class: its context, factories (Func&lt;T&gt;) and services from the container.</summary>
     private static object Create(Type type, IServiceProvider? services, PluginContext context)
