@@ -44,7 +44,7 @@ public class HostFixture : IDisposable
         await client.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
     }
 
-    public void Dispose()
+    public virtual void Dispose()
     {
         Host.Dispose();
         Directory.Delete(DataDir, true);

@@ -13,7 +13,6 @@ using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
 using ManicTime.Office365Calendar.Models;
 using Office365CalendarItemService = ManicTime.Office365Calendar.CalendarItemService;
 using CalendarItem = ManicTime.Office365Calendar.Models.CalendarItem;
-using AllDayTimes = ManicTime.Office365Calendar.Models.AllDayTimes;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
@@ -192,7 +191,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 var newActivity = getNewActivity();
                 newActivity.SourceId = item.ItemId.Id;
                 
-                newActivity.DisplayName = item.Subject + (string.IsNullOrEmpty(item.Location) ? "" : " @ " + item.Location + ")");
+                newActivity.DisplayName = item.Subject + (string.IsNullOrEmpty(item.Location) ? "" : " @ " + item.Location);
                 newActivity.DisplayName += item.Categories == null || item.Categories.Length == 0 ? "" : " [" + string.Join(", ", item.Categories) + "]";
                 
                 var activityText = item.Subject;

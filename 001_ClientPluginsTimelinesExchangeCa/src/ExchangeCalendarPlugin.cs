@@ -23,6 +23,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     {
         private const string TNm = "ManicTime.Plugin.ExchangeCalendar.Name";
 
+        /// <summary>The type name the wizard creates timelines of.</summary>
+        public const string TimelineName = ExchangeCalendarConstants.TypeName;
+
         public ExchangeCalendarPlugin(
             ITranslator translator,
             ITimelineTypeRegistry timelineTypeRegistry,

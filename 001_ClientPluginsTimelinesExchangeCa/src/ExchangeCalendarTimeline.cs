@@ -1,10 +1,14 @@
-using Oblatix.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Plugins.Timelines;
 using System;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
     public class ExchangeCalendarTimeline : Timeline
     {
+        /// <summary>The property of the serialized token cache, and of the token cache older versions kept.</summary>
+        public const string SerializedTokenCachePropertyKey = "serializedtokencache";
+        public const string TokenCachePropertyKey = "tokencache";
+
         public int Color
         {
             get { return GetPropertyValueOrDefault<int>("color"); }

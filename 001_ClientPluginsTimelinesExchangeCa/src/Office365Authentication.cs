@@ -6,7 +6,7 @@ using System.Threading;
 
 using Microsoft.Identity.Client;
 
-using Oblatix.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.Logging;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Microsoft.Identity.Client;
 using Microsoft.Extensions.DependencyInjection;
-using Finkit.ManicTime.Client.Main.Logic;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.Helpers;
@@ -14,6 +13,7 @@ using Finkit.ManicTime.Client.Timelines.Messaging;
 using Finkit.ManicTime.Client;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Shared.TimeProviders;
+using TimeProvider = Finkit.ManicTime.Shared.TimeProviders.TimeProvider;
 
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;

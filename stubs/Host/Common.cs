@@ -116,3 +116,23 @@ namespace Finkit.ManicTime.Common.Win32.COM
         private static extern int GetActiveObject(ref Guid clsid, IntPtr reserved, [MarshalAs(UnmanagedType.IUnknown)] out object server);
     }
 }
+
+namespace Finkit.ManicTime.Shared.Helpers
+{
+    /// <summary>
+    /// Stands in for the host's password protection (Windows DPAPI, which does not exist here): Protect
+    /// writes Base64, Unprotect reads what Protect wrote. It does not keep a password secret.
+    /// </summary>
+    public static class PasswordProtection
+    {
+        public static string Protect(string password) => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(password));
+
+        public static string Unprotect(string protectedPassword) => System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(protectedPassword));
+    }
+
+    public static class ClockTimeHelper
+    {
+        /// <summary>A time on this machine's clock: UTC times are turned into local times.</summary>
+        public static DateTime ToClockLocalTime(this DateTime time) => time.Kind == DateTimeKind.Utc ? time.ToLocalTime() : time;
+    }
+}
