@@ -7,7 +7,6 @@ using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Plugins;
-using Finkit.ManicTime.Shared.Time;
 
 using System;
 using System.Collections.Generic;
@@ -15,7 +14,6 @@ using System.Linq;
 
 using ManicTime.GoogleCalendar;
 
-using ManicTime.Api;
 using Finkit.ManicTime.Common;
 
 namespace ClientPlugins.Timelines.GoogleCalendar

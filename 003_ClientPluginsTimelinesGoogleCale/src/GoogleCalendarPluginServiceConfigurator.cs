@@ -1,4 +1,4 @@
-using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime.GoogleCalendar;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -22,6 +22,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             services.AddSingleton<GoogleCalendarImporter>();
             services.AddSingleton<GoogleCalendarDayViewLoader>();
             services.AddSingleton<GoogleCalendarActivityFetcher>();
+            // Transient, so each wizard run starts from a fresh view model.
+            services.AddTransient<Wizard.AddGoogleCalendarTimelineViewModel>();
         }
     }
 }

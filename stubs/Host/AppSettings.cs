@@ -125,7 +125,8 @@ namespace Finkit.ManicTime.Client.Timelines.Messaging
         /// <summary>Reads a saved timeline through the factory registered for its type.</summary>
         public Timeline LoadTimeline(string timelineKey, ITimelineFactory timelineFactory)
         {
-            var json = JObject.Parse(File.ReadAllText(Path.Combine(_timelinesDir, timelineKey + ".json")));
+            using var reader = new JsonTextReader(new StringReader(File.ReadAllText(Path.Combine(_timelinesDir, timelineKey + ".json")))) { DateParseHandling = DateParseHandling.None };
+            var json = JObject.Load(reader);
             var timeline = timelineFactory.Create((string)json["TypeName"], (string)json["DisplayName"]);
             timeline.TimelineKey = (string)json["TimelineKey"] ?? timelineKey;
             timeline.SourceTypeName = (string)json["SourceTypeName"];

@@ -1,13 +1,13 @@
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 {
     using Google.Apis.Auth.OAuth2;
-    using Oblatix.ManicTime.Client.Main.Views;
-    using Oblatix.ManicTime.Client.Views;
-    using Oblatix.ManicTime.Common;
-    using Oblatix.ManicTime.Common.Core;
-    using Oblatix.ManicTime.Common.Localization;
-    using Oblatix.ManicTime.Plugins.Timelines;
-    using Oblatix.ManicTime.Shared.Helpers;
+    using Finkit.ManicTime.Client.Main.Views;
+    using Finkit.ManicTime.Client.Views;
+    using Finkit.ManicTime.Common;
+    using Finkit.ManicTime.Common.Core;
+    using Finkit.ManicTime.Common.Localization;
+    using Finkit.ManicTime.Plugins.Timelines;
+    using Finkit.ManicTime.Shared.Helpers;
     using System;
     using System.Linq;
     using System.Threading;
@@ -297,9 +297,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 }
 
                 calendarTimeline = (GoogleCalendarTimeline)this.timelineFactory.Create(
-                    GoogleCalendarImporter.TimelineSourceTypeName, "Google Calendar");
+                    GoogleCalendarPlugin.SourceTypeName, "Google Calendar");
 
-                calendarTimeline.SourceTypeName = GoogleCalendarImporter.TimelineSourceTypeName;
+                calendarTimeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
                 calendarTimeline.TimelineKey = this.randomGuid;
                 // Google calendars need no address; an empty string is stored rather than null.
                 calendarTimeline.SourceAddress = string.Empty;
