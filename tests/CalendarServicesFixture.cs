@@ -9,9 +9,10 @@ public class CalendarServicesFixture : HostFixture
 
     public CalendarServicesFixture()
     {
-        _services = CalendarServicesApp.Build(Path.Combine(AppContext.BaseDirectory, "calendar-services.json"), ["--urls", "http://127.0.0.1:0"]);
+        _services = CalendarServicesApp.Build(Path.Combine(AppContext.BaseDirectory, "calendar-services.json"), ["--urls", "http://127.0.0.1:0;https://127.0.0.1:0"]);
         _services.StartAsync().GetAwaiter().GetResult();
-        var url = _services.Urls.First();
+        var url = _services.Urls.First(u => u.StartsWith("http:"));
+        Environment.SetEnvironmentVariable("EXCHANGE_EWS_URL", _services.Urls.First(u => u.StartsWith("https:")) + "/EWS/Exchange.asmx");
         Environment.SetEnvironmentVariable("OFFICE365_GRAPH_URL", url + "/graph");
         Environment.SetEnvironmentVariable("GOOGLE_CALENDAR_URL", url + "/google/calendar/v3");
         Directory.CreateDirectory(Path.Combine(DataDir, "timelines"));

@@ -62,4 +62,34 @@ public class ExchangeCalendarTests(CalendarServicesFixture host) : IClassFixture
         Assert.Equal($"error: {ExchangeCalendarTexts.LoginInfoOutdated}\n", host.Run("dayview none 2026-12-14 2026-12-15"));
         Assert.StartsWith("error: Microsoft Graph answered 401", host.Run("dayview wrong 2026-12-14 2026-12-15"));
     }
+
+    private static string Legacy(string password) =>
+        Timeline($"\"exchangeusername\": \"user@example.com\", \"exchangepassword\": \"{Finkit.ManicTime.Shared.Helpers.PasswordProtection.Protect(password)}\"");
+
+    [Fact]
+    public void LegacyDayViewReadsTheCalendarThroughEws()
+    {
+        host.WriteTimeline("legacy", Legacy("secret"));
+
+        Assert.Equal("""
+            activity 2026-12-14 00:00 - 2026-12-15 00:00 | Conference | Calendar | inactive
+            activity 2026-12-14 09:00 - 2026-12-14 10:30 | Planning @ Room 3 [A, B] | Calendar | active
+            activity 2026-12-14 23:00 - 2026-12-15 00:00 | Late call | Calendar | active
+
+            """, host.Run("dayview legacy 2026-12-14 2026-12-15"));
+    }
+
+    [Fact]
+    public void LegacySearchLeavesOutItemsOfTheWiderFetchAndAWrongPasswordIsReported()
+    {
+        host.WriteTimeline("legacy-search", Legacy("secret"));
+        host.WriteTimeline("legacy-wrong", Legacy("wrong"));
+
+        Assert.Equal("""
+            activity 2026-12-15 00:00 - 2026-12-15 01:00 | Late call | Calendar | active
+            activity 2026-12-16 13:00 - 2026-12-16 14:00 | Review @ Room 4 | Calendar | active
+
+            """, host.Run("search legacy-search 2026-12-15 2026-12-17"));
+        Assert.StartsWith("error: The HTTP request is unauthorized", host.Run("dayview legacy-wrong 2026-12-14 2026-12-15"));
+    }
 }

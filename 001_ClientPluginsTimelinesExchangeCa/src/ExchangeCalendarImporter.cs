@@ -188,6 +188,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     }
                 }
                 
+                // Items of the wider fetch that lie outside from..to are left out, as GetTimes leaves them
+                // out on the Office 365 path.
+                if (!item.IsAllDayEvent && (item.End.ToClockLocalTime() <= from || item.Start.ToClockLocalTime() >= to))
+                {
+                    continue;
+                }
+
                 var newActivity = getNewActivity();
                 newActivity.SourceId = item.ItemId.Id;
                 

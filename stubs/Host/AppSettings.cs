@@ -131,7 +131,7 @@ namespace Finkit.ManicTime.Client.Timelines.Messaging
             timeline.TimelineKey = (string)json["TimelineKey"] ?? timelineKey;
             timeline.SourceTypeName = (string)json["SourceTypeName"];
             foreach (var property in (json["Properties"] as JObject)?.Properties() ?? [])
-                timeline.Properties[property.Name] = property.Value;
+                timeline.Properties[property.Name] = property.Value is JValue value ? value.Value : property.Value;
             return timeline;
         }
     }

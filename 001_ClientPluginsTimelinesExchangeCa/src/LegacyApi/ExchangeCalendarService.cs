@@ -10,7 +10,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
     {
         public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
         {
-            Uri EndpointUri = new Uri("https://outlook.office365.com/EWS/Exchange.asmx");
+            // EXCHANGE_EWS_URL points the service elsewhere.
+            Uri EndpointUri = new Uri(Environment.GetEnvironmentVariable("EXCHANGE_EWS_URL") ?? "https://outlook.office365.com/EWS/Exchange.asmx");
             BasicHttpBinding Binding = new BasicHttpBinding();
             // Transport mode requires HTTPS, so the Basic credentials travel only over TLS.
             Binding.Security.Mode = BasicHttpSecurityMode.Transport;
