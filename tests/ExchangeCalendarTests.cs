@@ -25,10 +25,10 @@ public class ExchangeCalendarTests(CalendarServicesFixture host) : IClassFixture
         host.WriteTimeline("selected", Timeline(Token + ", \"selectedcalendars\": [\"work\", \"home\"]"));
 
         Assert.Equal("""
-            activity 2026-12-14 00:00 - 2026-12-15 00:00 | Offsite | Work | inactive
-            activity 2026-12-14 09:00 - 2026-12-14 10:00 | Sync @ Room 1 [A, B] | Work | active
-            activity 2026-12-14 23:00 - 2026-12-15 00:00 | Late | Work | active
-            activity 2026-12-14 16:00 - 2026-12-14 17:00 | Dentist | Home | active
+            activity 2026-12-14 00:00 - 2026-12-15 00:00 | Offsite | Work #FF8000 | inactive
+            activity 2026-12-14 09:00 - 2026-12-14 10:00 | Sync @ Room 1 [A, B] | Work #FF8000 | active
+            activity 2026-12-14 23:00 - 2026-12-15 00:00 | Late | Work #FF8000 | active
+            activity 2026-12-14 16:00 - 2026-12-14 17:00 | Dentist | Home #9E9E9E | active
 
             """, host.Run("dayview selected 2026-12-14 2026-12-15"));
     }
@@ -39,8 +39,8 @@ public class ExchangeCalendarTests(CalendarServicesFixture host) : IClassFixture
         host.WriteTimeline("search", Timeline(Token + ", \"selectedcalendars\": [\"work\"]"));
 
         Assert.Equal("""
-            activity 2026-12-15 00:00 - 2026-12-15 01:00 | Late | Work | active
-            activity 2026-12-16 13:00 - 2026-12-16 14:00 | Review | Work | active
+            activity 2026-12-15 00:00 - 2026-12-15 01:00 | Late | Work #FF8000 | active
+            activity 2026-12-16 13:00 - 2026-12-16 14:00 | Review | Work #FF8000 | active
 
             """, host.Run("search search 2026-12-15 2026-12-17"));
     }
@@ -50,7 +50,7 @@ public class ExchangeCalendarTests(CalendarServicesFixture host) : IClassFixture
     {
         host.WriteTimeline("default", Timeline(Token));
 
-        Assert.Contains("activity 2026-12-14 09:00 - 2026-12-14 10:00 | Sync @ Room 1 [A, B] | Calendar | active", host.Run("dayview default 2026-12-14 2026-12-15"));
+        Assert.Contains("activity 2026-12-14 09:00 - 2026-12-14 10:00 | Sync @ Room 1 [A, B] | Calendar #9E9E9E | active", host.Run("dayview default 2026-12-14 2026-12-15"));
     }
 
     [Fact]
@@ -72,9 +72,9 @@ public class ExchangeCalendarTests(CalendarServicesFixture host) : IClassFixture
         host.WriteTimeline("legacy", Legacy("secret"));
 
         Assert.Equal("""
-            activity 2026-12-14 00:00 - 2026-12-15 00:00 | Conference | Calendar | inactive
-            activity 2026-12-14 09:00 - 2026-12-14 10:30 | Planning @ Room 3 [A, B] | Calendar | active
-            activity 2026-12-14 23:00 - 2026-12-15 00:00 | Late call | Calendar | active
+            activity 2026-12-14 00:00 - 2026-12-15 00:00 | Conference | Calendar #9E9E9E | inactive
+            activity 2026-12-14 09:00 - 2026-12-14 10:30 | Planning @ Room 3 [A, B] | Calendar #9E9E9E | active
+            activity 2026-12-14 23:00 - 2026-12-15 00:00 | Late call | Calendar #9E9E9E | active
 
             """, host.Run("dayview legacy 2026-12-14 2026-12-15"));
     }
@@ -86,8 +86,8 @@ public class ExchangeCalendarTests(CalendarServicesFixture host) : IClassFixture
         host.WriteTimeline("legacy-wrong", Legacy("wrong"));
 
         Assert.Equal("""
-            activity 2026-12-15 00:00 - 2026-12-15 01:00 | Late call | Calendar | active
-            activity 2026-12-16 13:00 - 2026-12-16 14:00 | Review @ Room 4 | Calendar | active
+            activity 2026-12-15 00:00 - 2026-12-15 01:00 | Late call | Calendar #9E9E9E | active
+            activity 2026-12-16 13:00 - 2026-12-16 14:00 | Review @ Room 4 | Calendar #9E9E9E | active
 
             """, host.Run("search legacy-search 2026-12-15 2026-12-17"));
         Assert.StartsWith("error: The HTTP request is unauthorized", host.Run("dayview legacy-wrong 2026-12-14 2026-12-15"));

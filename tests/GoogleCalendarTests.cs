@@ -33,12 +33,13 @@ public class GoogleCalendarTests : IClassFixture<CalendarServicesFixture>
     [Fact]
     public void DayViewGivesEachShownCalendarsEventsOverEveryPage()
     {
-        WriteTimeline("google", "\"primary\", \"team\"");
+        WriteTimeline("google", "\"primary\", \"team\", \"other\"");
 
         Assert.Equal("""
-            activity 2026-12-14 00:00 - 2026-12-15 00:00 | Holiday | Me | inactive
-            activity 2026-12-14 09:00 - 2026-12-14 09:15 | Standup (Room 2) | Me | active
-            activity 2026-12-14 22:00 - 2026-12-15 00:00 | Night shift | Me | active
+            activity 2026-12-14 00:00 - 2026-12-15 00:00 | Holiday | Me #9FE1E7 | inactive
+            activity 2026-12-14 09:00 - 2026-12-14 09:15 | Standup (Room 2) | Me #9FE1E7 | active
+            activity 2026-12-14 22:00 - 2026-12-15 00:00 | Night shift | Me #9FE1E7 | active
+            activity 2026-12-14 12:00 - 2026-12-14 13:00 | Hidden | Other #9E9E9E | active
 
             """, host.Run("dayview google 2026-12-14 2026-12-15"));
     }
@@ -49,10 +50,10 @@ public class GoogleCalendarTests : IClassFixture<CalendarServicesFixture>
         WriteTimeline("google-search", "\"primary\", \"team\"");
 
         Assert.Equal("""
-            activity 2026-12-15 00:00 - 2026-12-16 00:00 | Trip | Me | inactive
-            activity 2026-12-15 00:00 - 2026-12-15 02:00 | Night shift | Me | active
-            activity 2026-12-16 00:00 - 2026-12-17 00:00 | Trip | Me | inactive
-            activity 2026-12-16 15:00 - 2026-12-16 16:00 | Retro | Team | active
+            activity 2026-12-15 00:00 - 2026-12-16 00:00 | Trip | Me #9FE1E7 | inactive
+            activity 2026-12-15 00:00 - 2026-12-15 02:00 | Night shift | Me #9FE1E7 | active
+            activity 2026-12-16 00:00 - 2026-12-17 00:00 | Trip | Me #9FE1E7 | inactive
+            activity 2026-12-16 15:00 - 2026-12-16 16:00 | Retro | Team #FF0000 | active
 
             """, host.Run("search google-search 2026-12-15 2026-12-17"));
     }

@@ -183,7 +183,7 @@ public sealed class PluginHostRunner : IDisposable
     private static void Print(IEnumerable<Activity> activities, TextWriter output)
     {
         foreach (var activity in activities)
-            output.WriteLine($"activity {activity.StartTime:yyyy-MM-dd HH:mm} - {activity.EndTime:yyyy-MM-dd HH:mm} | {activity.DisplayName} | {activity.Group?.DisplayName} | {(activity.IsActive ? "active" : "inactive")}");
+            output.WriteLine($"activity {activity.StartTime:yyyy-MM-dd HH:mm} - {activity.EndTime:yyyy-MM-dd HH:mm} | {activity.DisplayName} | {activity.Group?.DisplayName} #{activity.Group?.Color & 0xFFFFFF:X6} | {(activity.IsActive ? "active" : "inactive")}");
     }
 
     public void Dispose()

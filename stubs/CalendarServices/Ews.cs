@@ -1,5 +1,5 @@
 // Stand-in for Exchange Web Services (part of the calendar services stand-in): FindItem with a calendar
-// view over HTTPS with Basic authentication, answering the calendar items inside the view's range.
+// view over HTTPS only, with Basic authentication, answering the calendar items inside the view's range.
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
@@ -16,6 +16,9 @@ public static class Ews
     {
         app.MapPost("/EWS/Exchange.asmx", async (HttpRequest request, HttpResponse response) =>
         {
+            if (!request.IsHttps)
+                return Results.StatusCode(403);
+
             var ews = data();
             var expected = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes($"{(string?)ews["username"]}:{(string?)ews["password"]}"));
             if (request.Headers.Authorization.ToString() != expected)

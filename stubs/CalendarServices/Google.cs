@@ -1,5 +1,6 @@
 // Stand-in for the Google Calendar v3 REST API (part of the calendar services stand-in): the calendar
-// list and a calendar's single events between timeMin and timeMax, paged with pageToken.
+// list (no backgroundColor for a calendar without one in the data) and a calendar's single events between
+// timeMin and timeMax, paged with pageToken.
 using System.Text.Json.Nodes;
 
 namespace CalendarServices;
@@ -14,11 +15,12 @@ public static class Google
                 : Results.Json(Error(401, "Invalid Credentials"), statusCode: 401));
 
         google.MapGet("/users/me/calendarList", (string? pageToken) =>
-            PageResult(Calendars(data()).Select(c => (JsonNode)new JsonObject
+            PageResult(Calendars(data()).Select(c =>
             {
-                ["id"] = (string?)c["id"],
-                ["summary"] = (string?)c["summary"],
-                ["backgroundColor"] = (string?)c["backgroundColor"]
+                var entry = new JsonObject { ["id"] = (string?)c["id"], ["summary"] = (string?)c["summary"] };
+                if (c["backgroundColor"] != null)
+                    entry["backgroundColor"] = (string?)c["backgroundColor"];
+                return (JsonNode)entry;
             }), pageToken, data()));
 
         google.MapGet("/calendars/{calendarId}/events", (string calendarId, string timeMin, string timeMax, string? pageToken) =>
