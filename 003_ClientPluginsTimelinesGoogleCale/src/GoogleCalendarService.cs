@@ -46,18 +46,19 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
         public async Task<GoogleCalendarListItem[]> GetCalendarList(string key)
         {
-            var calendars = await GetAllPages(key, $"{BaseUrl}/users/me/calendarList").ConfigureAwait(false);
+            var calendars = await GetAllPages(await GetAccessToken(key).ConfigureAwait(false), $"{BaseUrl}/users/me/calendarList").ConfigureAwait(false);
             return calendars.Select(c => new GoogleCalendarListItem { Id = (string)c["id"], Name = (string)c["summary"] }).ToArray();
         }
 
         public async Task<GoogleCalendarEventGroup[]> GetCalendarEvents(string key, DateTime from, DateTime to, string[] calendarIds)
         {
-            var calendars = await GetAllPages(key, $"{BaseUrl}/users/me/calendarList").ConfigureAwait(false);
+            var accessToken = await GetAccessToken(key).ConfigureAwait(false);
+            var calendars = await GetAllPages(accessToken, $"{BaseUrl}/users/me/calendarList").ConfigureAwait(false);
             var groups = new List<GoogleCalendarEventGroup>();
             foreach (var calendarId in calendarIds ?? [])
             {
                 var calendar = calendars.FirstOrDefault(c => (string)c["id"] == calendarId);
-                var events = await GetAllPages(key,
+                var events = await GetAllPages(accessToken,
                     $"{BaseUrl}/calendars/{Uri.EscapeDataString(calendarId)}/events?singleEvents=true&timeMin={Format(from)}&timeMax={Format(to)}").ConfigureAwait(false);
                 groups.Add(new GoogleCalendarEventGroup
                 {
@@ -88,10 +89,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 ? new DateTimeOffset(DateTime.ParseExact((string)date, "yyyy-MM-dd", CultureInfo.InvariantCulture), TimeSpan.Zero)
                 : DateTimeOffset.Parse((string)time?["dateTime"], CultureInfo.InvariantCulture).ToLocalTime();
 
-        private async Task<List<JToken>> GetAllPages(string key, string url)
+        private async Task<string> GetAccessToken(string key)
         {
             var credential = await GetCredentialsAsync(key, CancellationToken.None).ConfigureAwait(false);
-            var accessToken = await credential.GetAccessTokenForRequestAsync().ConfigureAwait(false);
+            return await credential.GetAccessTokenForRequestAsync().ConfigureAwait(false);
+        }
+
+        private static async Task<List<JToken>> GetAllPages(string accessToken, string url)
+        {
             var items = new List<JToken>();
             string pageToken = null;
             do
