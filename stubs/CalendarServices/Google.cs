@@ -15,7 +15,7 @@ public static class Google
                 : Results.Json(Error(401, "Invalid Credentials"), statusCode: 401));
 
         google.MapGet("/users/me/calendarList", (string? pageToken) =>
-            PageResult(Calendars(data()).Select(c =>
+            PageResult(CalendarServicesApp.Calendars(data()).Select(c =>
             {
                 var entry = new JsonObject { ["id"] = (string?)c["id"], ["summary"] = (string?)c["summary"] };
                 if (c["backgroundColor"] != null)
@@ -25,17 +25,11 @@ public static class Google
 
         google.MapGet("/calendars/{calendarId}/events", (string calendarId, string timeMin, string timeMax, string? pageToken) =>
         {
-            var calendar = Calendars(data()).FirstOrDefault(c => (string?)c["id"] == calendarId);
+            var calendar = CalendarServicesApp.Calendars(data()).FirstOrDefault(c => (string?)c["id"] == calendarId);
             if (calendar == null)
                 return Results.Json(Error(404, "Not Found"), statusCode: 404);
 
-            var from = CalendarServicesApp.ParseTime(timeMin);
-            var to = CalendarServicesApp.ParseTime(timeMax);
-            var events = (calendar["events"]?.AsArray() ?? [])
-                .Where(e => Time(e!["start"]) < to && Time(e!["end"]) > from)
-                .OrderBy(e => Time(e!["start"]))
-                .Select(e => e!);
-            return PageResult(events, pageToken, data());
+            return PageResult(CalendarServicesApp.Events(calendar, CalendarServicesApp.ParseTime(timeMin), CalendarServicesApp.ParseTime(timeMax), Time), pageToken, data());
         });
     }
 
@@ -47,8 +41,6 @@ public static class Google
             result["nextPageToken"] = next.ToString();
         return Results.Json(result);
     }
-
-    private static IEnumerable<JsonNode> Calendars(JsonNode data) => (data["calendars"]?.AsArray() ?? []).Select(c => c!);
 
     /// <summary>An event time: {dateTime} with an offset, or {date} for an all-day event (taken as UTC midnight).</summary>
     private static DateTime Time(JsonNode? time) => CalendarServicesApp.ParseTime((string?)time?["dateTime"] ?? (string?)time?["date"]);

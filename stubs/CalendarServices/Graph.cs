@@ -15,7 +15,7 @@ public static class Graph
 
         graph.MapGet("/me/calendars", () => new JsonObject
         {
-            ["value"] = new JsonArray(Calendars(data()).Select(c => (JsonNode)new JsonObject
+            ["value"] = new JsonArray(CalendarServicesApp.Calendars(data()).Select(c => (JsonNode)new JsonObject
             {
                 ["id"] = (string?)c["id"],
                 ["name"] = (string?)c["name"],
@@ -28,16 +28,11 @@ public static class Graph
 
         graph.MapGet("/me/calendars/{id}/calendarView", (HttpRequest request, string id, string startDateTime, string endDateTime, int? skip) =>
         {
-            var calendar = Calendars(data()).FirstOrDefault(c => (string?)c["id"] == id);
+            var calendar = CalendarServicesApp.Calendars(data()).FirstOrDefault(c => (string?)c["id"] == id);
             if (calendar == null)
                 return Results.Json(Error("ErrorItemNotFound", "The specified object was not found in the store."), statusCode: 404);
 
-            var from = CalendarServicesApp.ParseTime(startDateTime);
-            var to = CalendarServicesApp.ParseTime(endDateTime);
-            var events = (calendar["events"]?.AsArray() ?? [])
-                .Where(e => Time(e!["start"]) < to && Time(e!["end"]) > from)
-                .OrderBy(e => Time(e!["start"]))
-                .Select(e => e!);
+            var events = CalendarServicesApp.Events(calendar, CalendarServicesApp.ParseTime(startDateTime), CalendarServicesApp.ParseTime(endDateTime), Time);
             var (page, next) = CalendarServicesApp.Page(events, skip ?? 0, (int?)data()["pageSize"] ?? 10);
             var result = new JsonObject { ["value"] = new JsonArray(page) };
             if (next != null)
@@ -45,8 +40,6 @@ public static class Graph
             return Results.Json(result);
         });
     }
-
-    private static IEnumerable<JsonNode> Calendars(JsonNode data) => (data["calendars"]?.AsArray() ?? []).Select(c => c!);
 
     /// <summary>An event time ({dateTime, timeZone}); the data file keeps them in UTC.</summary>
     private static DateTime Time(JsonNode? time) => CalendarServicesApp.ParseTime((string?)time?["dateTime"]);

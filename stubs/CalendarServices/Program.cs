@@ -67,6 +67,14 @@ public static class CalendarServicesApp
     public static DateTime ParseTime(string? text) =>
         DateTime.Parse(text!, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
 
+    public static IEnumerable<JsonNode> Calendars(JsonNode data) => (data["calendars"]?.AsArray() ?? []).Select(c => c!);
+
+    /// <summary>The calendar's events that overlap from..to, by start time; time reads an event's start or end.</summary>
+    public static IEnumerable<JsonNode> Events(JsonNode calendar, DateTime from, DateTime to, Func<JsonNode?, DateTime> time) =>
+        (calendar["events"]?.AsArray() ?? []).Select(e => e!)
+            .Where(e => time(e["start"]) < to && time(e["end"]) > from)
+            .OrderBy(e => time(e["start"]));
+
     /// <summary>One page of items and the offset of the next page, if any.</summary>
     public static (JsonNode[] Page, int? Next) Page(IEnumerable<JsonNode> items, int skip, int pageSize)
     {
