@@ -20,8 +20,8 @@ public class BluebeamRevuTests(HostFixture host) : IClassFixture<HostFixture>
             {
                 writer.Write(0L);
                 writer.Write(true);
-                writer.Write(directory);
                 writer.Write(fileName);
+                writer.Write(directory);
                 writer.Write(modified.Ticks);
                 writer.Write(1);
                 writer.Write("");

@@ -38,7 +38,7 @@ namespace Plugins.BluebeamRevu
             var pageCounterTwo = binaryReader.ReadString();
             var pageCounterThree = binaryReader.ReadString().Trim();
 
-            return new DocumentRecord(name, location, lastWriteTime, pageCounterOne, pageCounterTwo, pageCounterThree);
+            return new DocumentRecord(location, name, lastWriteTime, pageCounterOne, pageCounterTwo, pageCounterThree);
         }
     }
 }
