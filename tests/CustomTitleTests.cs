@@ -47,6 +47,27 @@ public class CustomTitleTests(HostFixture host) : IClassFixture<HostFixture>
         // the first non-empty capture is the name, and the document pattern's likewise.
         Assert.Contains("name=Chapter 1 group=Book [Chapter 1]", host.Run("document tool 12 - Book [Chapter 1] - Tool"));
     }
+
+    [Fact]
+    public void StoppingTheWatcherWhileItsHandlerWaitsForTheStoppersLockDoesNotDeadlock()
+    {
+        // As the retriever does: its change handler takes the rules lock, and it stops the watcher under that lock.
+        var file = Path.Combine(Directory.CreateTempSubdirectory("ct-watch").FullName, "local", "ct_rules.csv");
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        var watcher = new Plugins.CustomTitle.CustomTitleFileWatcher(file);
+        var rulesLock = new object();
+        using var handlerEntered = new ManualResetEventSlim();
+        watcher.Changed += (_, _) => { handlerEntered.Set(); lock (rulesLock) { } };
+        watcher.Start();
+        lock (rulesLock)
+        {
+            File.WriteAllText(file, "");
+            Assert.True(handlerEntered.Wait(5000));
+            var stopping = new Thread(watcher.Stop);
+            stopping.Start();
+            Assert.True(stopping.Join(5000));
+        }
+    }
 }
 
 public class CustomTitleStartAndRecentFileTests(CustomTitleStartAndRecentFileTests.Fixture host) : IClassFixture<CustomTitleStartAndRecentFileTests.Fixture>

@@ -92,14 +92,15 @@ namespace Plugins.CustomTitle
             lock (syncRoot)
             {
                 // Events queued after Stop has cleared the watcher are dropped here.
-                if (_profileWatcher != null)
-                {
-                    // The filter matches the name in any subfolder, so only the exact configured
-                    // path counts; the comparison is case-sensitive.
-                    if (string.Compare(e.FullPath, _fileFullPath, StringComparison.Ordinal) == 0)
-                        NotifyChange();
-                }
+                if (_profileWatcher == null)
+                    return;
             }
+
+            // Raised outside the lock: a handler waiting for a lock whose holder stops this
+            // watcher would otherwise deadlock. The filter matches the name in any subfolder, so
+            // only the exact configured path counts; the comparison is case-sensitive.
+            if (string.Compare(e.FullPath, _fileFullPath, StringComparison.Ordinal) == 0)
+                NotifyChange();
         }
 
         private void FoldedADWatcher_Changed(object sender, RenamedEventArgs e)
