@@ -203,6 +203,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         item = Invoke(filteredItems, "GetNext", BindingFlags.InvokeMethod | BindingFlags.GetProperty);
                     }
 
+                    Marshal.ReleaseComObject(filteredItems);
                     Marshal.ReleaseComObject(calendarItems);
                     Marshal.ReleaseComObject(calendar);
                 }
