@@ -87,7 +87,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                     var result = await pca
                         .AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault())
-                        .ExecuteAsync();
+                        .ExecuteAsync(cancellationToken);
 
                     _globalCredentials.SetGlobalCredentials(result, _serializedCache, MsalCacheSerializationFormat);
 

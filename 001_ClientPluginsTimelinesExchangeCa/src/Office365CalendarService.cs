@@ -164,6 +164,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             timeline.ValidUntilUtc = globCredentials.ValidUntilUtc.FormatIso8601();
             // Stores each byte of the token cache as an int on the timeline.
             timeline.SerializedTokenCache = globCredentials.SerializedTokenCache.Select(a => (int)a).ToArray();
+            timeline.SerializedTokenCacheFormat = globCredentials.SerializedTokenCacheFormat;
 
             // Blocks on the save so the timestamp returned by persistence is copied back before
             // the method returns.
@@ -171,7 +172,6 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // Keeps the in-memory timeline's timestamp in step with the saved copy for its next
             // save.
             timeline.Timestamp = persistedTimeline.Timestamp;
-            timeline.SerializedTokenCacheFormat = globCredentials.SerializedTokenCacheFormat;
         }
         #endregion
     }

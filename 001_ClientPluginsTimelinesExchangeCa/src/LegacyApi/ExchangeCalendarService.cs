@@ -32,7 +32,18 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
                 MaxEntriesReturned = 1000,
                 MaxEntriesReturnedSpecified = true
             };
-            return GetCalendarItems(exchangeService, calendarView);
+            try
+            {
+                return GetCalendarItems(exchangeService, calendarView);
+            }
+            finally
+            {
+                // The channel is closed, or aborted once faulted, so no connection is left open.
+                if (exchangeService.State == CommunicationState.Faulted)
+                    exchangeService.Abort();
+                else
+                    exchangeService.Close();
+            }
         }
 
         private static IEnumerable<CalendarItemType> GetCalendarItems(ExchangeServicePortTypeClient exchangeService, CalendarViewType calendarView)

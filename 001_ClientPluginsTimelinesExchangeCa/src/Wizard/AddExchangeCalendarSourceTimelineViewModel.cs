@@ -331,10 +331,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         /// </summary>
         protected override void OnCancel()
         {
-            if (_cancellationTokenSource != null)
+            // Read once: TestConnection's finally block may null the field on another thread.
+            var cancellationTokenSource = _cancellationTokenSource;
+            if (cancellationTokenSource != null)
             {
-                _cancellationTokenSource.Cancel();
-                _cancellationTokenSource.Dispose();
+                cancellationTokenSource.Cancel();
+                cancellationTokenSource.Dispose();
                 OnCloseRequested(MessageButtons.Cancel);
             }
         }
