@@ -185,7 +185,15 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                     ? Translation.Current["ADD_GOOGLECALENDAR_TIMELINE"]
                     : this.State.EditedTimeline.DisplayName;
 
-                await this.LoadCalendarList();
+                // This is async void, so a failed calendar list load is shown, not thrown.
+                try
+                {
+                    await this.LoadCalendarList();
+                }
+                catch (Exception e)
+                {
+                    this.Error = e;
+                }
             }
 
             // authorization is only possible for a new timeline
@@ -195,6 +203,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         // method that is connected to "Authorize" command button
         private async void Edit()
         {
+            // A new attempt starts without the last attempt's error and status.
+            this.Error = null;
+            this.ConnectionStatusVisible = false;
             this.IsRefreshing = true;
 
             // the user may cancel while waiting for the authorization
@@ -313,8 +324,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             // Every saved timeline, new or edited, is reset to a 10 minute update interval.
             calendarTimeline.UpdateInterval = TimeSpan.FromMinutes(10);
 
-            // CalendarList is null if it was never loaded, so this line throws in that case.
-            var calendarsToShow = this.CalendarList.Where(u => u.IsChecked).ToArray();
+            // CalendarList is null if it was never loaded; then no calendar is enabled.
+            var calendarsToShow = (this.CalendarList ?? new GoogleCalendarListItem[0]).Where(u => u.IsChecked).ToArray();
             if (!calendarsToShow.Any())
             {
                 this.Error = new ArgumentException("You need to enable at least one calendar.");
