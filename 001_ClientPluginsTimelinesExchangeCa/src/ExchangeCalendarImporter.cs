@@ -28,7 +28,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             Func<Activity> getNewActivity,
             DateTime from,
             DateTime to,
-            Office365CalendarService office365CalenderService,
+            Office365CalendarService office365CalendarService,
             Func<string, string> decryptPassword,
             TimeSpan dayStartShift
         )
@@ -51,8 +51,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 // Blocks on the async calls with .Result, so this method stays synchronous for its
                 // callers.
-                var items = office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(+1), timeline).ToArrayAsync().Result;
-                var timezoneSetting = office365CalenderService.GetTimezoneSetting(timeline).Result;
+                var items = office365CalendarService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(+1), timeline).ToArrayAsync().Result;
+                var timezoneSetting = office365CalendarService.GetTimezoneSetting(timeline).Result;
                 // When no calendars are selected, every item goes into one default group rather
                 // than a group per calendar.
                 return 
@@ -74,14 +74,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // Throws if the mailbox time zone id is not known to the local system.
             var timezoneInfo = TimeZoneInfo.FindSystemTimeZoneById(timeZone.TimeZone);
             var newActivities = new List<Activity>();
-            int i;
-            for (i = 0; i < items.Length; ++i)
+            for (var i = 0; i < items.Length; ++i)
             {
                 var calendarWithItems = items[i];
                 var groupForCalendarItems = containsAllCalendars ? getNewGroup().SetDefaults() : getNewGroup().SetDefaults(calendarWithItems.CalendarData.Name, calendarWithItems.CalendarData.Color);
                 var calendarItems = calendarWithItems.Items;
-                int j;
-                for (j = 0; j < calendarItems.Length; ++j)
+                for (var j = 0; j < calendarItems.Length; ++j)
                 {
                     var item = calendarItems[j];
                     if (item.IsAllDay)
@@ -174,8 +172,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             group.DisplayKey = group.DisplayName;
             group.SourceId = ExchangeCalendarClient.WhiteBackgroundText;
             group.Color = ColorHelper.RgbValuesToColor(158, 158, 158);
-            int i;
-            for (i = 0; i < items.Length; ++i)
+            for (var i = 0; i < items.Length; ++i)
             {
                 var item = items[i];
                 if (item.IsAllDayEvent)

@@ -21,7 +21,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     // ReSharper disable once UnusedType.Global
     public class ExchangeCalendarPlugin
     {
-        private const string TNm = "ManicTime.Plugin.ExchangeCalendar.Name";
+        private const string TimelineNameTranslationKey = "ManicTime.Plugin.ExchangeCalendar.Name";
 
         /// <summary>The type name the wizard creates timelines of.</summary>
         public const string TimelineName = ExchangeCalendarConstants.TypeName;
@@ -36,16 +36,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             ExchangeCalendarActivityFetcher exchangeCalendarActivityFetcher
         )
         {
-            TimelineType timelineType = null;
             // These are passed as delegates so the translation is looked up each time it is
             // needed, not once at construction.
-            string GetTimelineTranslaion() => translator.GetTranslation(TNm);
+            string GetTimelineTranslation() => translator.GetTranslation(TimelineNameTranslationKey);
             string GetSourceTypeTranslation() => translator.GetTranslation(ExchangeCalendarTexts.NameForAddSource);
             string GetSourceDescriptionTranslation() => translator.GetTranslation(ExchangeCalendarTexts.DescriptionForAddSource);
 
             // Allows multiple instances, so one timeline can exist per account. The factory below
             // captures this same timelineType.
-            timelineType = new TimelineType(pluginContext.Spec, ExchangeCalendarConstants.TypeName, GetTimelineTranslaion).WithAllowMultipleInstances();
+            var timelineType = new TimelineType(pluginContext.Spec, ExchangeCalendarConstants.TypeName, GetTimelineTranslation).WithAllowMultipleInstances();
             timelineTypeRegistry.RegisterTimeline(timelineType);
 
             // Every registration uses ExchangeCalendarConstants.TypeName, so the timeline, its

@@ -23,20 +23,20 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     public class Office365CalendarService
     {
         private readonly Office365Authentication authentication;
-        private readonly Office365Credentials globCredentials;
+        private readonly Office365Credentials globalCredentials;
         private readonly TimelinesMessageClient timelinesMessageClient;
         private readonly DataAccessApi dataAccessApi;
         private readonly TimeProvider timeProvider;
         #region Init
 
         public Office365CalendarService(
-            Office365Credentials globCredentials,
+            Office365Credentials globalCredentials,
             Office365Authentication authentication,
             TimelinesMessageClient timelinesMessageClient,
             DataAccessApi dataAccessApi,
             TimeProvider timeProvider)
         {
-            this.globCredentials = globCredentials;
+            this.globalCredentials = globalCredentials;
             this.authentication = authentication;
             this.timelinesMessageClient = timelinesMessageClient;
             this.dataAccessApi = dataAccessApi;
@@ -57,7 +57,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             var selectedCalendarsFilter = timeline?.SelectedCalendars;
 
-            var allCalendars = await dataAccessApi.GetCalendars(globCredentials.AccessToken).ConfigureAwait(false);
+            var allCalendars = await dataAccessApi.GetCalendars(globalCredentials.AccessToken).ConfigureAwait(false);
 
             IReadOnlyList<Office365CalendarData> calendars;
             // Selected calendar ids take priority; with no selection only the calendars flagged as
@@ -81,7 +81,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // Passes through the items of one calendar using the current access token.
             async IAsyncEnumerable<CalendarItem> GetCalendarItemsAsync(string calendarId, DateTime startDate, DateTime endDate)
             {
-                await foreach (var item in dataAccessApi.GetCalendarItemsForCalendar(globCredentials.AccessToken, calendarId, startDate, endDate).ConfigureAwait(false))
+                await foreach (var item in dataAccessApi.GetCalendarItemsForCalendar(globalCredentials.AccessToken, calendarId, startDate, endDate).ConfigureAwait(false))
                 {
                     yield return item;
                 }
@@ -92,9 +92,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             await EnsureAuthentication(timeline).ConfigureAwait(false);
 
-            var calendars = await dataAccessApi.GetCalendars(globCredentials.AccessToken).ConfigureAwait(false);
-            
-            return calendars;
+            return await dataAccessApi.GetCalendars(globalCredentials.AccessToken).ConfigureAwait(false);
         }
 
         public async Task<Office365CalendarViewModelItem[]> GetCalendarViewModelItems()
@@ -123,8 +121,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             await EnsureAuthentication(timeline).ConfigureAwait(false);
 
-            var sett = await dataAccessApi.GetCalendarTimeZoneSetting(globCredentials.AccessToken).ConfigureAwait(false);
-            return sett;
+            return await dataAccessApi.GetCalendarTimeZoneSetting(globalCredentials.AccessToken).ConfigureAwait(false);
         }
 
         #endregion
@@ -136,11 +133,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // Renews when the credentials expire within the next 10 minutes, not only once
             // expired, so a token stays valid for the calls that follow. Example: valid until
             // 12:05 UTC and now 11:58 UTC gives 12:05 < 12:08, so it renews.
-            if (globCredentials.ValidUntilUtc < timeProvider.GetUtcDateTimeNow(DateTimeKind.Utc).Add(TimeSpan.FromMinutes(10)))
+            if (globalCredentials.ValidUntilUtc < timeProvider.GetUtcDateTimeNow(DateTimeKind.Utc).Add(TimeSpan.FromMinutes(10)))
             {
                 // With no serialized token cache there is nothing to refresh silently, so a full
                 // authentication is run instead.
-                if (globCredentials.SerializedTokenCache == null)
+                if (globalCredentials.SerializedTokenCache == null)
                 {
                     await authentication.AuthenticateAsync(cancellationToken).ConfigureAwait(false);
                 }
@@ -160,11 +157,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         private void UpdateTimeline(ExchangeCalendarTimeline timeline)
         {
-            timeline.AccessToken = globCredentials.AccessToken; 
-            timeline.ValidUntilUtc = globCredentials.ValidUntilUtc.FormatIso8601();
+            timeline.AccessToken = globalCredentials.AccessToken; 
+            timeline.ValidUntilUtc = globalCredentials.ValidUntilUtc.FormatIso8601();
             // Stores each byte of the token cache as an int on the timeline.
-            timeline.SerializedTokenCache = globCredentials.SerializedTokenCache.Select(a => (int)a).ToArray();
-            timeline.SerializedTokenCacheFormat = globCredentials.SerializedTokenCacheFormat;
+            timeline.SerializedTokenCache = globalCredentials.SerializedTokenCache.Select(a => (int)a).ToArray();
+            timeline.SerializedTokenCacheFormat = globalCredentials.SerializedTokenCacheFormat;
 
             // Blocks on the save so the timestamp returned by persistence is copied back before
             // the method returns.

@@ -11,14 +11,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
         public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
         {
             // EXCHANGE_EWS_URL points the service elsewhere.
-            Uri EndpointUri = new Uri(Environment.GetEnvironmentVariable("EXCHANGE_EWS_URL") ?? "https://outlook.office365.com/EWS/Exchange.asmx");
-            BasicHttpBinding Binding = new BasicHttpBinding();
+            Uri endpointUri = new Uri(Environment.GetEnvironmentVariable("EXCHANGE_EWS_URL") ?? "https://outlook.office365.com/EWS/Exchange.asmx");
+            BasicHttpBinding binding = new BasicHttpBinding();
             // Transport mode requires HTTPS, so the Basic credentials travel only over TLS.
-            Binding.Security.Mode = BasicHttpSecurityMode.Transport;
-            Binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
-            EndpointAddress Endpoint = new EndpointAddress(EndpointUri);
+            binding.Security.Mode = BasicHttpSecurityMode.Transport;
+            binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
+            EndpointAddress endpoint = new EndpointAddress(endpointUri);
 
-            ExchangeServicePortTypeClient exchangeService = new ExchangeServicePortTypeClient(Binding, Endpoint);
+            ExchangeServicePortTypeClient exchangeService = new ExchangeServicePortTypeClient(binding, endpoint);
             exchangeService.ClientCredentials.UserName.UserName = username;
             exchangeService.ClientCredentials.UserName.Password = password;
 
@@ -48,15 +48,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 
         private static IEnumerable<CalendarItemType> GetCalendarItems(ExchangeServicePortTypeClient exchangeService, CalendarViewType calendarView)
         {
-            FindItemType searchCalendar = new FindItemType();
-            searchCalendar.ParentFolderIds = new DistinguishedFolderIdType[] { new DistinguishedFolderIdType() };
-            FindItemType request = searchCalendar;
+            FindItemType request = new FindItemType();
+            request.ParentFolderIds = new DistinguishedFolderIdType[] { new DistinguishedFolderIdType() };
             ((DistinguishedFolderIdType)request.ParentFolderIds[0]).Id = DistinguishedFolderIdNameType.calendar;
-            ItemResponseShapeType itemShape = new ItemResponseShapeType
+            request.ItemShape = new ItemResponseShapeType
             {
                 BaseShape = DefaultShapeNamesType.AllProperties
             };
-            request.ItemShape = itemShape;
             request.Traversal = ItemQueryTraversalType.Shallow;
             request.Item = calendarView;
             FindItemResponse response = exchangeService.FindItem(new FindItemRequest(null, null, null, null, DateTimePrecisionType.Milliseconds, null, request));

@@ -20,7 +20,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private readonly ITimelineFactory _timelineFactory;
         private readonly Office365Authentication _authentication;
         private readonly Office365Credentials _credentials;
-        private readonly Office365CalendarService _office365CalenderService;
+        private readonly Office365CalendarService _office365CalendarService;
         private bool _authenticationWasCanceled;
         private DelegateCommand _testConnectionCommand;
         private string _updateInterval;
@@ -157,12 +157,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             }
         }
 
-        public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory, Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalenderService)
+        public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory, Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalendarService)
         {
             _timelineFactory = timelineFactory;
             _credentials = credentials;
             _authentication = authentication;
-            _office365CalenderService = office365CalenderService;
+            _office365CalendarService = office365CalendarService;
             Name = Translation.Current[TranslationKeys.Add_ExchangeCalendar_Timeline_Name];
             Title = Translation.Current[TranslationKeys.Add_ExchangeCalendar_Timeline_Name];
             UpdateInterval = "60";
@@ -245,8 +245,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         {
             // Null when adding a new timeline, so no calendars are pre-checked.
             var editedTimeline = (ExchangeCalendarTimeline)State.EditedTimeline;
-            var calendarList = await _office365CalenderService.GetCalendarViewModelItems();
-            CalendarList = calendarList;
+            CalendarList = await _office365CalendarService.GetCalendarViewModelItems();
             if (editedTimeline?.SelectedCalendars != null)
             {
                 // Calendars that were previously selected are re-checked by Id. Ids that are no
@@ -263,7 +262,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             {
                 // A new timeline is created only when none is being edited. The edited one is cast
                 // and updated in place.
-                var timeline = (State.EditedTimeline == null ? (ExchangeCalendarTimeline)_timelineFactory.Create(ExchangeCalendarPlugin.TimelineName, ExchangeCalendarPlugin.TimelineName) : (ExchangeCalendarTimeline)State.EditedTimeline);
+                var timeline = State.EditedTimeline == null ? (ExchangeCalendarTimeline)_timelineFactory.Create(ExchangeCalendarPlugin.TimelineName, ExchangeCalendarPlugin.TimelineName) : (ExchangeCalendarTimeline)State.EditedTimeline;
                 if (State.EditedTimeline == null)
                 {
                     timeline.SourceTypeName = ExchangeCalendarPlugin.TimelineName;
