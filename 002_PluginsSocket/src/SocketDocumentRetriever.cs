@@ -33,9 +33,7 @@ namespace Plugins.Socket
         public ApplicationStatus? GetApplicationStatus(ActiveProcess process, nint windowHandle)
         {
             var isPrivate = DocumentSocketServer.IsPrivate(process.ProcessName, process.ProcessId);
-            var mode = isPrivate.HasValue ? (isPrivate.Value ? ApplicationStatus.Private : ApplicationStatus.Regular) : (ApplicationStatus?)null;
-
-            return mode;
+            return isPrivate.HasValue ? (isPrivate.Value ? ApplicationStatus.Private : ApplicationStatus.Regular) : null;
         }
     }
 }
