@@ -56,14 +56,12 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                             // to.
                             if (x.IsAllDay)
                             {
-                                var starttime = x.StartTime;
-                                if (DateTimeHelper.FromUnshiftedDateTime(starttime.DateTime) > from.AsStartDate(dayStartShift))
+                                if (DateTimeHelper.FromUnshiftedDateTime(x.StartTime.DateTime) > from.AsStartDate(dayStartShift))
                                 {
                                     return false;
                                 }
 
-                                var endtime = x.EndTime;
-                                return DateTimeHelper.FromUnshiftedDateTime(endtime.DateTime) >= to.AsStartDate(dayStartShift);
+                                return DateTimeHelper.FromUnshiftedDateTime(x.EndTime.DateTime) >= to.AsStartDate(dayStartShift);
                             }
                             return true;
                         })
