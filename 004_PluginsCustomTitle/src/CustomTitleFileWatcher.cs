@@ -7,12 +7,12 @@ namespace Plugins.CustomTitle
     public class CustomTitleFileWatcher
     {
         private readonly object syncRoot = new();
-        private FileSystemWatcher? _foldedADWatcher;
-        private FileSystemWatcher? _profileWatcher;
+        private FileSystemWatcher? _folderWatcher;
+        private FileSystemWatcher? _fileWatcher;
 
         private readonly string _fileFullPath;
         private readonly string _fileName;
-        private readonly string _oldFullPath;
+        private readonly string _directoryFullPath;
         private readonly string _watcherDirectory;
 
         /// <summary>
@@ -23,10 +23,10 @@ namespace Plugins.CustomTitle
         public CustomTitleFileWatcher(string path)
         {
             _fileFullPath = path;
-            _oldFullPath = Path.GetDirectoryName(path)!;
+            _directoryFullPath = Path.GetDirectoryName(path)!;
             // Watchers are rooted one level above the file's folder so that renames of that folder
             // are seen as well.
-            _watcherDirectory = Path.GetDirectoryName(_oldFullPath)!;
+            _watcherDirectory = Path.GetDirectoryName(_directoryFullPath)!;
             _fileName = Path.GetFileName(path);
         }
 
@@ -39,19 +39,19 @@ namespace Plugins.CustomTitle
                     // Disposes any earlier watchers first, so calling Start twice never leaves two
                     // sets raising events.
                     Stop();
-                    _profileWatcher = new FileSystemWatcher(_watcherDirectory, _fileName);
-                    _foldedADWatcher = new FileSystemWatcher(_watcherDirectory);
+                    _fileWatcher = new FileSystemWatcher(_watcherDirectory, _fileName);
+                    _folderWatcher = new FileSystemWatcher(_watcherDirectory);
 
-                    _profileWatcher.Changed += ProfileWatcher_Changed;
-                    _profileWatcher.Created += ProfileWatcher_Changed;
-                    _profileWatcher.Deleted += ProfileWatcher_Changed;
-                    _profileWatcher.Renamed += ProfileWatcher_Changed;
-                    _profileWatcher.IncludeSubdirectories = true;
-                    _profileWatcher.EnableRaisingEvents = true;
+                    _fileWatcher.Changed += FileWatcher_Changed;
+                    _fileWatcher.Created += FileWatcher_Changed;
+                    _fileWatcher.Deleted += FileWatcher_Changed;
+                    _fileWatcher.Renamed += FileWatcher_Changed;
+                    _fileWatcher.IncludeSubdirectories = true;
+                    _fileWatcher.EnableRaisingEvents = true;
 
-                    _foldedADWatcher.Renamed += FoldedADWatcher_Changed;
-                    _foldedADWatcher.IncludeSubdirectories = true;
-                    _foldedADWatcher.EnableRaisingEvents = true;
+                    _folderWatcher.Renamed += FolderWatcher_Changed;
+                    _folderWatcher.IncludeSubdirectories = true;
+                    _folderWatcher.EnableRaisingEvents = true;
                 }
                 catch (Exception exception)
                 {
@@ -66,33 +66,33 @@ namespace Plugins.CustomTitle
         {
             lock (syncRoot)
             {
-                if (_profileWatcher != null)
+                if (_fileWatcher != null)
                 {
-                    _profileWatcher.EnableRaisingEvents = false;
-                    _profileWatcher.Changed -= ProfileWatcher_Changed;
-                    _profileWatcher.Created -= ProfileWatcher_Changed;
-                    _profileWatcher.Deleted -= ProfileWatcher_Changed;
-                    _profileWatcher.Renamed -= ProfileWatcher_Changed;
-                    _profileWatcher.Dispose();
-                    _profileWatcher = null;
+                    _fileWatcher.EnableRaisingEvents = false;
+                    _fileWatcher.Changed -= FileWatcher_Changed;
+                    _fileWatcher.Created -= FileWatcher_Changed;
+                    _fileWatcher.Deleted -= FileWatcher_Changed;
+                    _fileWatcher.Renamed -= FileWatcher_Changed;
+                    _fileWatcher.Dispose();
+                    _fileWatcher = null;
                 }
 
-                if (_foldedADWatcher != null)
+                if (_folderWatcher != null)
                 {
-                    _foldedADWatcher.EnableRaisingEvents = false;
-                    _foldedADWatcher.Renamed -= FoldedADWatcher_Changed;
-                    _foldedADWatcher.Dispose();
-                    _foldedADWatcher = null;
+                    _folderWatcher.EnableRaisingEvents = false;
+                    _folderWatcher.Renamed -= FolderWatcher_Changed;
+                    _folderWatcher.Dispose();
+                    _folderWatcher = null;
                 }
             }
         }
 
-        private void ProfileWatcher_Changed(object sender, FileSystemEventArgs e)
+        private void FileWatcher_Changed(object sender, FileSystemEventArgs e)
         {
             lock (syncRoot)
             {
                 // Events queued after Stop has cleared the watcher are dropped here.
-                if (_profileWatcher == null)
+                if (_fileWatcher == null)
                     return;
             }
 
@@ -103,13 +103,13 @@ namespace Plugins.CustomTitle
                 NotifyChange();
         }
 
-        private void FoldedADWatcher_Changed(object sender, RenamedEventArgs e)
+        private void FolderWatcher_Changed(object sender, RenamedEventArgs e)
         {
             // Raises the event when the file's parent folder is renamed away from or back to its
             // expected path and the file exists at the new location, or when the file itself is
             // renamed away.
-            if ((string.Compare(e.OldFullPath, _oldFullPath, StringComparison.Ordinal) == 0 && File.Exists(Path.Combine(e.FullPath, _fileName)))
-                || (string.Compare(e.FullPath, _oldFullPath, StringComparison.Ordinal) == 0 && File.Exists(Path.Combine(e.FullPath, _fileName)))
+            if ((string.Compare(e.OldFullPath, _directoryFullPath, StringComparison.Ordinal) == 0 && File.Exists(Path.Combine(e.FullPath, _fileName)))
+                || (string.Compare(e.FullPath, _directoryFullPath, StringComparison.Ordinal) == 0 && File.Exists(Path.Combine(e.FullPath, _fileName)))
                 || (string.Compare(e.OldFullPath, _fileFullPath, StringComparison.Ordinal) == 0))
             {
                 NotifyChange();

@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 
 namespace Plugins.CustomTitle;
 
@@ -72,11 +71,8 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
 
     public DocumentInfo GetDocument(ApplicationInfo application)
     {
-        object rulesLock = this._rulesLock;
-        bool flag = false;
-        try
+        lock (this._rulesLock)
         {
-            Monitor.Enter(rulesLock, ref flag);
             // Reading LoadedRules here reloads both files whenever a change notification has
             // cleared the cache. It falls back to an empty array, so later lookups go ahead with
             // no rules.
@@ -148,13 +144,13 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
                     {
                         if (this._jumpListRecentFileRetriever.IsEnabled)
                         {
-                            var (str, fileProcessExists) =
+                            var (recentFilePath, fileProcessExists) =
                               this._jumpListRecentFileRetriever.GetRecentFilePathDocument(groupNameGroup,
                               application.ProcessId.Value);
                             document = new DocumentInfo()
                             {
                                 DocumentGroupName = groupNameGroup,
-                                DocumentName = str ?? documentNameGroup,
+                                DocumentName = recentFilePath ?? documentNameGroup,
                                 DocumentType = "CustomTitleRetreiver",
                             };
                             // A jump-list result is cached only while the file's process exists,
@@ -163,7 +159,7 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
                             // title.
                             if (fileProcessExists)
                             {
-                                if (str != null || this._recentFileCache.CheckJumpListFileRetryExceeded(true))
+                                if (recentFilePath != null || this._recentFileCache.CheckJumpListFileRetryExceeded(true))
                                     this._recentFileCache.Cache(application, document);
                             }
                         }
@@ -186,11 +182,6 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
 
             return null;
         }
-        finally
-        {
-            if (flag)
-                Monitor.Exit(rulesLock);
-        }
     }
 
     private bool CheckValueMatches(
@@ -199,31 +190,23 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
       string checkValue,
       out string resultValue)
     {
-        int matchOffset = 0;
+        int matchCount = 0;
         // Counting replacements separates "no match" from a match whose replacement is empty. For
         // example, pattern "(.*) - App" with "$1" turns "a.txt - App" into "a.txt" and returns
         // true.
         resultValue = Regex.Replace(value, valueRegex, m =>
         {
-            matchOffset++;
+            matchCount++;
             return m.Result(checkValue);
         });
-        return matchOffset > 0;
+        return matchCount > 0;
     }
 
     public void Dispose()
     {
-        object rulesLock = this._rulesLock;
-        bool flag = false;
-        try
+        lock (this._rulesLock)
         {
-            Monitor.Enter(rulesLock, ref flag);
             this.StopFileWatcher();
-        }
-        finally
-        {
-            if (flag)
-                Monitor.Exit(rulesLock);
         }
     }
 
@@ -256,19 +239,11 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
 
     private void OnRulesFileChange(object sender, EventArgs e)
     {
-        object rulesLock = this._rulesLock;
-        bool flag = false;
-        try
+        lock (this._rulesLock)
         {
-            Monitor.Enter(rulesLock, ref flag);
             // Clearing the rules under the lock makes the next GetDocument reload them. Cached
             // documents stay until RecentFileCache drops them.
             this._loadedRules = null;
-        }
-        finally
-        {
-            if (flag)
-                Monitor.Exit(rulesLock);
         }
     }
 
@@ -309,18 +284,8 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
         // so those columns switch their features off.
         if (args.Length <= index)
             return null;
-        string str1 = args[index];
-        string str2;
-        if (str1 == null)
-        {
-            str2 = null;
-        }
-        else
-        {
-            string str3 = str1.Trim();
-            str2 = string.IsNullOrEmpty(str3) ? null : str3;
-        }
-        return str2;
+        string value = args[index]?.Trim();
+        return string.IsNullOrEmpty(value) ? null : value;
     }
 
     private class TitleRule
