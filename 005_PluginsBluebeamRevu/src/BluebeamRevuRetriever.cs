@@ -90,7 +90,7 @@ namespace Plugins.BluebeamRevu
                 Match match;
                 try
                 {
-                    match = Regex.Match(input, regex.ToString());
+                    match = regex.Match(input);
                 }
                 catch (Exception ex)
                 {
@@ -128,9 +128,9 @@ namespace Plugins.BluebeamRevu
             }
 
             // A version with no entry yet is always read, even if its timestamp matches.
-            var forceReload = (_recentFiles.GetValueOrDefault(version) == null);
+            var forceReload = _recentFiles.GetValueOrDefault(version) == null;
 
-            if (!forceReload && file.LastWriteTimeUtc == (_lastReadTimes.GetValueOrDefault(version)))
+            if (!forceReload && file.LastWriteTimeUtc == _lastReadTimes.GetValueOrDefault(version))
             {
                 return;
             }

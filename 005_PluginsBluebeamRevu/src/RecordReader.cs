@@ -14,9 +14,9 @@ namespace Plugins.BluebeamRevu
             binaryReader.ReadInt64();
             // The count is cast to int. A value above int.MaxValue turns negative,
             // Enumerable.Range then throws, and the caller catches it.
-            var length = binaryReader.ReadUInt32();
+            var recordCount = binaryReader.ReadUInt32();
 
-            return Enumerable.Range(1, (int)length).Select(_ =>
+            return Enumerable.Range(1, (int)recordCount).Select(_ =>
             {
                 // Per-record prefix values are read and discarded.
                 binaryReader.ReadInt64();
@@ -30,15 +30,15 @@ namespace Plugins.BluebeamRevu
         {
             // Strings use BinaryReader's length-prefixed format, decoded with the reader's UTF-8
             // encoding.
-            var name = binaryReader.ReadString();
-            var location = binaryReader.ReadString();
+            var fileName = binaryReader.ReadString();
+            var directory = binaryReader.ReadString();
             // The Int64 is read as DateTime ticks, with DateTimeKind left unspecified.
             var lastWriteTime = new DateTime(binaryReader.ReadInt64());
-            var pageCounterOne = binaryReader.ReadInt32();
-            var pageCounterTwo = binaryReader.ReadString();
-            var pageCounterThree = binaryReader.ReadString().Trim();
+            var sequence = binaryReader.ReadInt32();
+            var category = binaryReader.ReadString();
+            var tag = binaryReader.ReadString().Trim();
 
-            return new DocumentRecord(location, name, lastWriteTime, pageCounterOne, pageCounterTwo, pageCounterThree);
+            return new DocumentRecord(directory, fileName, lastWriteTime, sequence, category, tag);
         }
     }
 }
