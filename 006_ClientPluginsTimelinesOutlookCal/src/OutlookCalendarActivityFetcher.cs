@@ -39,7 +39,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             var dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
             // Walks from endDate down to startDate inclusive, newest day first; if startDate is
             // after endDate, nothing is yielded.
-            for (int lDate = endDate; lDate >= startDate; lDate--)
+            for (int day = endDate; day >= startDate; day--)
             {
                 // The day bounds come from the shifted day start, so a late-night event can fall
                 // in the next or previous day's range.
@@ -48,9 +48,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     tl.UseCategories,
                     () => timelineEntityFactory.Create<Group>(tl), 
                     () => timelineEntityFactory.Create<Activity>(tl),
-                    lDate.AsStartDateTime((TimeSpan) dayStartShift),
-                    lDate.AsEndDateTime((TimeSpan) dayStartShift),
-                    (TimeSpan) dayStartShift);
+                    day.AsStartDateTime(dayStartShift),
+                    day.AsEndDateTime(dayStartShift),
+                    dayStartShift);
                 // Within a day, activities are ordered latest end time first to match the
                 // newest-first listing.
                 foreach (var activity in activities.OrderByDescending(a=>a.EndTime))

@@ -57,7 +57,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                     () => timelineEntityFactory.Create<Activity>(tl), 
                                 fromLocalTime,
                                 toLocalTime,
-                                (TimeSpan) globalAppSettings.GetSnapshot().GetDayStartShift())
+                                globalAppSettings.GetSnapshot().GetDayStartShift())
                             , new Folder[0], null)), null);
                         }
                         catch (Exception ex)

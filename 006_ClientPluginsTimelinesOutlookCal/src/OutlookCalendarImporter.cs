@@ -57,24 +57,24 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 }
 
                 var session = Invoke(outlookApp, "Session", BindingFlags.GetProperty, new object[0]);
-                var allGroups = new List<Activity>();
+                var allActivities = new List<Activity>();
                 var allCategories = new OutlookGroups();
                 // Per-calendar groups replace the default on each pass, so category groups are
                 // shared across calendars while the fallback changes.
                 // The MAPI namespace holds the categories and the default folders.
-                dynamic categories = Invoke(outlookApp, "GetNamespace", BindingFlags.InvokeMethod | BindingFlags.GetProperty, new[] {(object) "MAPI"});
+                dynamic mapiNamespace = Invoke(outlookApp, "GetNamespace", BindingFlags.InvokeMethod | BindingFlags.GetProperty, new[] {(object) "MAPI"});
                 try
                 {
                     // Any COM failure while reading categories leaves the list without category
                     // groups, so GetGroup then returns the default group.
-                    IEnumerable categoryItems = Invoke(categories, "Categories", BindingFlags.GetProperty, new object[0]);
-                    foreach (var jcategory in categoryItems)
+                    IEnumerable categoryItems = Invoke(mapiNamespace, "Categories", BindingFlags.GetProperty, new object[0]);
+                    foreach (var category in categoryItems)
                     {
                         var group = getNewGroup();
                         group.Color =
-                            OutlookGroups.MapOutlookColorToColor((int) Invoke(jcategory, "Color", BindingFlags.GetProperty, new object[0]));
+                            OutlookGroups.MapOutlookColorToColor((int) Invoke(category, "Color", BindingFlags.GetProperty, new object[0]));
                         // SourceId and DisplayKey take the category name.
-                        group.DisplayName = Invoke(jcategory, "Name", BindingFlags.GetProperty, new object[0]).ToString();
+                        group.DisplayName = Invoke(category, "Name", BindingFlags.GetProperty, new object[0]).ToString();
                         group.SourceId = group.DisplayName;
                         group.DisplayKey = group.DisplayName;
                         allCategories.Add(group);
@@ -100,7 +100,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             outlookCalendar.OutlookCalendarId
                         });
                     else
-                        calendar = Invoke(categories, "GetDefaultFolder", BindingFlags.InvokeMethod | BindingFlags.GetProperty, new object[]
+                        calendar = Invoke(mapiNamespace, "GetDefaultFolder", BindingFlags.InvokeMethod | BindingFlags.GetProperty, new object[]
                             {
                                 9 // olFolderCalendar
                             }
@@ -143,7 +143,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             activity.DisplayName = $"{subject}{(string.IsNullOrEmpty(location) ? "" : " [" + location + "]")}";
                             string itemCategories = Invoke(item, "Categories", BindingFlags.GetProperty, new object[0]).ToString();
                             if (useCategories)
-                                activity!.Group = allCategories.GetGroup(itemCategories);
+                                activity.Group = allCategories.GetGroup(itemCategories);
                             else
                             {
                                 // Grouping by subject is case-insensitive: "Standup" and "standup"
@@ -162,7 +162,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                     groups.Add(fallbackKey.ToLower(), auxGroup);
                                 }
 
-                                activity!.Group = groups[fallbackKey.ToLower()];
+                                activity.Group = groups[fallbackKey.ToLower()];
                             }
 
                             // Yields "Organizer: X", a newline, then the attendees; either part
@@ -194,7 +194,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                 activity.EndTime = to < end ? to : end;
                             }
 
-                            allGroups.Add(activity);
+                            allActivities.Add(activity);
                         }
 
                         // Each item is released before GetNext fetches the next one, so only one
@@ -207,10 +207,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     Marshal.ReleaseComObject(calendarItems);
                     Marshal.ReleaseComObject(calendar);
                 }
-                Marshal.ReleaseComObject(categories);
+                Marshal.ReleaseComObject(mapiNamespace);
                 Marshal.ReleaseComObject(session);
 
-                return allGroups.ToArray();
+                return allActivities.ToArray();
             }
             finally
             {
