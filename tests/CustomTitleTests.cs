@@ -5,7 +5,7 @@ namespace Tests;
 
 public class CustomTitleTests(HostFixture host) : IClassFixture<HostFixture>
 {
-    private string LocalRuleFile => Path.Combine(host.DataDir, "004_PluginsCustomTitle", "ct_rules.csv");
+    private string LocalRuleFile => Path.Combine(host.DataDir, "Plugins.CustomTitle", "ct_rules.csv");
 
     /// <summary>Writes the local rule file and gives its watcher time to clear the loaded rules.</summary>
     private void WriteRules(params string[] lines)
@@ -82,7 +82,7 @@ public class CustomTitleStartAndRecentFileTests(CustomTitleStartAndRecentFileTes
     public void DeprecatedRuleFileBecomesTheLocalRuleFile()
     {
         Assert.False(File.Exists(Path.Combine(host.DataDir, "ct_rules.csv")));
-        Assert.Equal("notepad\t(.*) - Notepad\t\t\t\t$1\n", File.ReadAllText(Path.Combine(host.DataDir, "004_PluginsCustomTitle", "ct_rules.csv")));
+        Assert.Equal("notepad\t(.*) - Notepad\t\t\t\t$1\n", File.ReadAllText(Path.Combine(host.DataDir, "Plugins.CustomTitle", "ct_rules.csv")));
     }
 
     [Fact]

@@ -11,7 +11,7 @@ public class GoogleCalendarTests : IClassFixture<CalendarServicesFixture>
     {
         this.host = host;
         // The token of timeline key K in the plug-in's token store, as the sign-in leaves it.
-        var tokenStore = Path.Combine(host.DataDir, "003_ClientPluginsTimelinesGoogleCale");
+        var tokenStore = Path.Combine(host.DataDir, "ClientPlugins.Timelines.GoogleCalendar");
         Directory.CreateDirectory(tokenStore);
         File.WriteAllText(Path.Combine(tokenStore, "Google.Apis.Auth.OAuth2.Responses.TokenResponse-K"),
             $$"""{"access_token": "google-token", "token_type": "Bearer", "expires_in": 3600, "IssuedUtc": "{{DateTime.UtcNow:o}}"}""");

@@ -32,7 +32,7 @@ public class Program
 public sealed class PluginHostRunner : IDisposable
 {
     /// <summary>Each plug-in's assembly is named as its folder.</summary>
-    public static readonly string[] PluginNames = ["001_ClientPluginsTimelinesExchangeCa", "002_PluginsSocket", "003_ClientPluginsTimelinesGoogleCale", "004_PluginsCustomTitle", "005_PluginsBluebeamRevu", "006_ClientPluginsTimelinesOutlookCal"];
+    public static readonly string[] PluginNames = ["ClientPlugins.Timelines.ExchangeCalendar", "Plugins.Socket", "ClientPlugins.Timelines.GoogleCalendar", "Plugins.CustomTitle", "Plugins.BluebeamRevu", "ClientPlugins.Timelines.OutlookCalendar"];
 
     private readonly List<object> _plugins = new();
 
